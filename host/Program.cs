@@ -3,8 +3,12 @@
 using System.Diagnostics;
 using System.Diagnostics.Tracing;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using BackgroundTasks;
+using StoreService;
+using Windows.ApplicationModel.AppService;
 using Windows.ApplicationModel.Background;
+using Windows.Foundation.Collections;
 using Windows.Host;
 using Windows.Storage;
 using Windows.UI.Notifications;
@@ -12,6 +16,7 @@ using Windows.UI.Notifications;
 var timeLimit = TimeSpan.FromSeconds(5);
 Trace.Listeners.Add(new ConsoleTraceListener());
 using var listener = new MapsEventListener();
+StoreServiceStandIn storeService = null;
 
 foreach (string word in args)
 {
@@ -21,7 +26,12 @@ foreach (string word in args)
         string[] position = word.Substring(3).Split(',');
         SystemHost.MoveDevice(double.Parse(position[0], CultureInfo.InvariantCulture), double.Parse(position[1], CultureInfo.InvariantCulture));
     }
-    else if (word.Contains('=') && !word.Contains(':'))
+    else if (word.StartsWith("serve:"))
+    {
+        storeService = StoreServiceStandIn.Start(word.Substring(6));
+        ApplicationData.Current.LocalSettings.Values["StoreServiceBaseAddress"] = storeService.BaseAddress;
+    }
+    else if (Regex.IsMatch(word, @"^[\w.]+="))
     {
         string name = word.Substring(0, word.IndexOf('='));
         string value = word.Substring(name.Length + 1);
@@ -38,10 +48,26 @@ foreach (string word in args)
     else
     {
         SystemTaskInstance instance;
-        if (word.Contains('.'))
+        string[] parts = word.Split(':', 2);
+        string name = parts.Length > 1 ? parts[1] : parts[0].Substring(parts[0].LastIndexOf('.') + 1);
+        if (name.Contains('?'))
         {
-            string[] parts = word.Split(':', 2);
-            instance = await SystemHost.RunAsync(parts[0], parts.Length > 1 ? parts[1] : parts[0].Substring(parts[0].LastIndexOf('.') + 1), null, timeLimit);
+            // An app service connection named SERVICE gets one request with the message K=V&K=V.
+            var connection = new AppServiceConnection();
+            var running = SystemHost.RunAsync(parts[0], parts[0].Substring(parts[0].LastIndexOf('.') + 1), new AppServiceTriggerDetails(name.Substring(0, name.IndexOf('?')), connection), timeLimit);
+            var message = new ValueSet();
+            foreach (string pair in name.Substring(name.IndexOf('?') + 1).Split('&', StringSplitOptions.RemoveEmptyEntries))
+            {
+                message[Uri.UnescapeDataString(pair.Split('=')[0])] = Uri.UnescapeDataString(pair.Substring(pair.IndexOf('=') + 1));
+            }
+
+            var response = await connection.SendMessageAsync(message, timeLimit);
+            Console.WriteLine(response == null ? "response: none" : "response: " + string.Join(", ", response.Select(pair => pair.Key + "=" + pair.Value)));
+            instance = await running;
+        }
+        else if (word.Contains('.'))
+        {
+            instance = await SystemHost.RunAsync(parts[0], name, null, timeLimit);
         }
         else
         {
@@ -60,6 +86,7 @@ foreach (string word in args)
 }
 
 Trace.Flush();
+storeService?.Dispose();
 
 static void PrintTile()
 {

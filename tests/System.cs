@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Diagnostics.Tracing;
 using Windows.ApplicationModel.Background;
 using Windows.Devices.Geolocation.Geofencing;
@@ -24,7 +25,22 @@ namespace Tests
             TileUpdateManager.CreateTileUpdaterForApplication().Clear();
         }
 
-        public void Dispose() => Events.Dispose();
+        public virtual void Dispose() => Events.Dispose();
+    }
+
+    /// <summary>The log's lines, each with its level.</summary>
+    public sealed class LogLines : TraceListener
+    {
+        private readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
+
+        public IReadOnlyList<string> Lines => lines.ToList();
+
+        public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
+            => lines.Enqueue(eventType + ": " + (args == null ? format : string.Format(format, args)));
+
+        public override void Write(string message) { }
+
+        public override void WriteLine(string message) => lines.Enqueue(message);
     }
 
     /// <summary>The maps events, each as Name(payload).</summary>

@@ -53,6 +53,12 @@ namespace Windows.ApplicationModel.Background
         public override string ToString() => $"TimeTrigger({FreshnessTime} min, {(OneShot ? "once" : "repeating")})";
     }
 
+    /// <summary>Fires when the SIM's PIN lock state changes.</summary>
+    public sealed class PinLockStateChangeTrigger : IBackgroundTrigger
+    {
+        public override string ToString() => "PinLockStateChangeTrigger";
+    }
+
     public enum LocationTriggerType { Geofence }
 
     public sealed class LocationTrigger : IBackgroundTrigger

@@ -92,14 +92,14 @@ namespace Windows.Host
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
 
-            if (await System.Threading.Tasks.Task.WhenAny(instance.Completed, instance.Failed, System.Threading.Tasks.Task.Delay(timeLimit)).ConfigureAwait(false) == instance.Completed
+            if (await Task.WhenAny(instance.Completed, instance.Failed, Task.Delay(timeLimit)).ConfigureAwait(false) == instance.Completed
                 || instance.Failed.IsCompleted)
             {
                 return instance;
             }
 
             instance.Cancel(BackgroundTaskCancellationReason.ExecutionTimeExceeded);
-            await System.Threading.Tasks.Task.WhenAny(instance.Completed, instance.Failed, System.Threading.Tasks.Task.Delay(timeLimit)).ConfigureAwait(false);
+            await Task.WhenAny(instance.Completed, instance.Failed, Task.Delay(timeLimit)).ConfigureAwait(false);
             return instance;
         }
 
