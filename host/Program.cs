@@ -11,6 +11,7 @@ using Windows.ApplicationModel.Background;
 using Windows.Foundation.Collections;
 using Windows.Host;
 using Windows.Storage;
+using Windows.System.Profile;
 using Windows.UI.Notifications;
 
 var timeLimit = TimeSpan.FromSeconds(5);
@@ -25,6 +26,10 @@ foreach (string word in args)
     {
         string[] position = word.Substring(3).Split(',');
         SystemHost.MoveDevice(double.Parse(position[0], CultureInfo.InvariantCulture), double.Parse(position[1], CultureInfo.InvariantCulture));
+    }
+    else if (word == "demo")
+    {
+        RetailInfo.IsDemoModeEnabled = true;
     }
     else if (word.StartsWith("serve:"))
     {

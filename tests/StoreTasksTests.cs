@@ -1,45 +1,19 @@
-using System.Diagnostics;
 using Microsoft.Marketplace.Server.Contracts;
-using StoreService;
 using Windows.ApplicationModel.AppService;
 using Windows.ApplicationModel.Background;
 using Windows.Foundation.Collections;
 using Windows.Host;
-using Windows.Storage;
 using WinStore.Core.Configuration;
 using WinStore.Instrumentation;
 using WinStore.Services;
 
 namespace Tests
 {
-    public sealed class StoreTasksTests : OnNewDevice
+    public sealed class StoreTasksTests : WithStoreService
     {
-        private static readonly ApplicationDataContainerSettings Values = ApplicationData.Current.LocalSettings.Values;
-        private readonly string content = Directory.CreateTempSubdirectory().FullName;
-        private readonly StoreServiceStandIn service;
-        private readonly LogLines log = new LogLines();
-
-        public StoreTasksTests()
-        {
-            service = StoreServiceStandIn.Start(content);
-            Values["StoreServiceBaseAddress"] = service.BaseAddress;
-            Trace.Listeners.Add(log);
-        }
-
-        public override void Dispose()
-        {
-            Trace.Listeners.Remove(log);
-            service.Dispose();
-            base.Dispose();
-        }
-
-        private void Serve(string endpoint, string document) => File.WriteAllText(Path.Combine(content, endpoint + ".json"), document);
-
         private void ServeMO(string moid) => Serve("MODiscoveryEndpoint", $"{{\"Moid\":\"{moid}\",\"ServiceId\":\"service-{moid}\",\"UpdateDownloadLimit\":\"20\",\"AppDownloadLimit\":\"100\"}}");
 
         private void ServeOem(string oemid) => Serve("OemDiscoveryEndpoint", $"{{\"Oemid\":\"{oemid}\",\"Scmid\":\"scm\",\"Hardware\":\"phone\"}}");
-
-        private static Task<SystemTaskInstance> Run(string className) => SystemHost.RunAsync("WinStoreTasks." + className, className, null, TimeLimit);
 
         private static async Task<ValueSet> Request(string service, ValueSet message)
         {

@@ -1,8 +1,10 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.Tracing;
+using StoreService;
 using Windows.ApplicationModel.Background;
 using Windows.Devices.Geolocation.Geofencing;
+using Windows.Host;
 using Windows.Storage;
 using Windows.UI.Notifications;
 
@@ -26,6 +28,33 @@ namespace Tests
         }
 
         public virtual void Dispose() => Events.Dispose();
+    }
+
+    /// <summary>Starts each test with the store service stand-in on a folder of its own, and keeps the log.</summary>
+    public abstract class WithStoreService : OnNewDevice
+    {
+        protected static readonly ApplicationDataContainerSettings Values = ApplicationData.Current.LocalSettings.Values;
+        protected readonly StoreServiceStandIn service;
+        protected readonly LogLines log = new LogLines();
+        private readonly string content = Directory.CreateTempSubdirectory().FullName;
+
+        protected WithStoreService()
+        {
+            service = StoreServiceStandIn.Start(content);
+            Values["StoreServiceBaseAddress"] = service.BaseAddress;
+            Trace.Listeners.Add(log);
+        }
+
+        public override void Dispose()
+        {
+            Trace.Listeners.Remove(log);
+            service.Dispose();
+            base.Dispose();
+        }
+
+        protected void Serve(string endpoint, string document) => File.WriteAllText(Path.Combine(content, endpoint + ".json"), document);
+
+        protected static Task<SystemTaskInstance> Run(string className) => SystemHost.RunAsync("WinStoreTasks." + className, className, null, TimeLimit);
     }
 
     /// <summary>The log's lines, each with its level.</summary>

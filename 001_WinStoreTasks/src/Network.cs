@@ -20,6 +20,10 @@ namespace WinStore.Network
             MODiscoveryEndpoint,
             OemDiscoveryEndpoint,
             OperatorBillingEndpoint,
+            LiveTileEndpoint,
+            DealsEndpoint,
+            StoreFeaturesEndpoint,
+            ProductKeyLicenseEndpoint,
         }
 
         public static Task<string> CompleteUrlFromEndpoint(Endpoint endpoint)

@@ -6,6 +6,12 @@ namespace Windows.System.Profile
         public static AnalyticsVersionInfo VersionInfo { get; } = new AnalyticsVersionInfo();
     }
 
+    public static class RetailInfo
+    {
+        /// <summary>Whether the device is in retail demo mode; the system side sets it.</summary>
+        public static bool IsDemoModeEnabled { get; set; }
+    }
+
     public sealed class AnalyticsVersionInfo
     {
         public string DeviceFamily => "Windows.Desktop";
