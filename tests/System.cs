@@ -49,6 +49,7 @@ namespace Tests
         {
             Trace.Listeners.Remove(log);
             service.Dispose();
+            Directory.Delete(content, true);
             base.Dispose();
         }
 
