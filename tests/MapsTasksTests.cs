@@ -35,7 +35,6 @@ namespace Tests
             Register(crowdsourcing: false, liveTile: true);
             Assert.Equal(new[] { "Geofence", "GeofenceTimer" }, Registered());
 
-            SystemHost.MoveDevice(47.64, -122.13);
             AppCore.LiveTile.SendTileUpdate(new BasicGeoposition { Latitude = 47.64, Longitude = -122.13 });
             Register(crowdsourcing: false, liveTile: false);
             Assert.Empty(Registered());
@@ -103,6 +102,17 @@ namespace Tests
             await SystemHost.RunAsync("BackgroundTasks.MapsBackgroundTask", "LocationHistory", null, TimeLimit);
             var traced = Events.Written.Skip(before).Where(e => e.StartsWith("TraceLocationHistory")).ToList();
             Assert.StartsWith("TraceLocationHistory(11, 21,", Assert.Single(traced));
+        }
+
+        [Fact]
+        public async Task TheFirstRunOfADayTracesTheLastDaysCountAndStartsAgain()
+        {
+            Values["PowerUsageMetricsDay"] = "2026-01-01";
+            Values["PowerUsageMetricsBackgroundTaskRuns"] = 5;
+            await SystemHost.RunAsync("BackgroundTasks.MapsBackgroundTask", "Unknown", null, TimeLimit);
+            await SystemHost.RunAsync("BackgroundTasks.MapsBackgroundTask", "Unknown", null, TimeLimit);
+            Assert.Equal(new[] { "TracePowerUsageMetrics(2026-01-01, 5)" }, Events.Written.Where(e => e.StartsWith("TracePowerUsageMetrics")));
+            Assert.Equal(2, Values["PowerUsageMetricsBackgroundTaskRuns"]);
         }
 
         [Fact]
