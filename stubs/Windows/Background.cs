@@ -11,7 +11,7 @@ namespace Windows.ApplicationModel.Background
 
     public delegate void BackgroundTaskCanceledEventHandler(IBackgroundTaskInstance sender, BackgroundTaskCancellationReason reason);
 
-    public enum BackgroundTaskCancellationReason { Abort, Terminating, LoggingOff, ServicingUpdate, IdleTask, Uninstall, ConditionLoss, SystemPolicy, QuietHoursEntered, ExecutionTimeExceeded }
+    public enum BackgroundTaskCancellationReason { Abort, ExecutionTimeExceeded }
 
     public interface IBackgroundTaskInstance
     {

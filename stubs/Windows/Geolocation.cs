@@ -6,7 +6,6 @@ namespace Windows.Devices.Geolocation
     {
         public double Latitude;
         public double Longitude;
-        public double Altitude;
     }
 
     public interface IGeoshape { }
@@ -103,8 +102,6 @@ namespace Windows.Devices.Geolocation
 
 namespace Windows.Devices.Geolocation.Geofencing
 {
-    public enum GeofenceState { None, Entered, Exited, Removed }
-
     public sealed class Geofence
     {
         public Geofence(string id, IGeoshape geoshape)
@@ -120,15 +117,12 @@ namespace Windows.Devices.Geolocation.Geofencing
 
     public sealed class GeofenceStateChangeReport
     {
-        internal GeofenceStateChangeReport(Geofence geofence, Geoposition geoposition)
+        internal GeofenceStateChangeReport(Geofence geofence)
         {
             Geofence = geofence;
-            Geoposition = geoposition;
         }
 
         public Geofence Geofence { get; }
-        public Geoposition Geoposition { get; }
-        public GeofenceState NewState => GeofenceState.Exited;
     }
 
     public sealed class GeofenceMonitor
@@ -152,7 +146,7 @@ namespace Windows.Devices.Geolocation.Geofencing
             foreach (var geofence in Geofences.Where(g => !g.Reported && g.Geoshape is Geocircle circle && !circle.Contains(position.Coordinate.Point.Position)))
             {
                 geofence.Reported = true;
-                reports.Add(new GeofenceStateChangeReport(geofence, position));
+                reports.Add(new GeofenceStateChangeReport(geofence));
             }
 
             return reports;
