@@ -26,6 +26,7 @@ namespace Tests
         public void RegistrationFollowsTheSettings()
         {
             Register(crowdsourcing: true, liveTile: true);
+            Assert.Equal(AppCore.Common.Helper.AppVersionString, Values["BackgroundTasksRegisteredAppVersion"]);
             Register(crowdsourcing: true, liveTile: true);
             Assert.Equal(new[] { "Geofence", "GeofenceTimer", "LocationHistory" }, Registered());
             Assert.All(BackgroundTaskRegistration.AllTasks.Values, task => Assert.Equal("BackgroundTasks.MapsBackgroundTask", task.TaskEntryPoint));

@@ -83,6 +83,11 @@ namespace BackgroundTasks
 
                 }
             }
+            else
+            {
+                // First run: store the version, so that the next version is told apart from it.
+                ApplicationData.Current.LocalSettings.Values[BackgroundTaskRegisteredAppVersionSettingName] = currentApplicationVersion;
+            }
 
             try
             {
