@@ -26,13 +26,14 @@ namespace WinStoreTasks
             // We don't want app to crash and come back to background
             // The reason why we use try/finally here is that someone could call
             // TileUpdateTask directly, in those circumstance we don't get task cancel notification
+            BackgroundTaskDeferral deferral = null;
             try
             {
                 // This code runs when the app isn't running in the foreground.  Get a deferral
                 // so it runs to completion, then release the deferral.  Note that this works
                 // for many things, but don't use a tile update task for viewing
                 // or refreshing UI - that should only be done when the app is in the foreground.
-                var deferral = taskInstance.GetDeferral();
+                deferral = taskInstance.GetDeferral();
 
                 // This cancel handler let's us log if the reason the task was canceled
                 taskInstance.Canceled += OnCanceled;
@@ -52,23 +53,21 @@ namespace WinStoreTasks
                 Task syncProductKeyTask = ProductKeyHelper.SyncProductKeyAppAsync("BgTask1", taskInstance); // Sync Product Key in background
                 Task storeIAPDetectionTask = StoreAppManager.Instance.DetectStoreAppIAPFeatureAsync("BgTask1", taskInstance); // Detect Store App IAP Feature 
 
-                // Waits one at a time; if an earlier task throws, later ones are not waited on and
-                // deferral.Complete is skipped, though the finally still flushes the log.
+                // Waits one at a time; if an earlier task throws, later ones are not waited on, and
+                // the finally flushes the log and completes the deferral.
                 loadTileDataTask.Wait();
                 updateTransientFlagForReturningUserTask.Wait();
                 syncProductKeyTask.Wait();
                 storeIAPDetectionTask.Wait();
                 #endregion
-
-                // Reached only when all four tasks succeed.
-                deferral.Complete();
             }
             finally
             {
-                // Runs on success or failure so the end marker and log flush always happen; the
-                // exception still propagates.
+                // Runs on success or failure so the end marker, log flush and deferral completion
+                // always happen; the exception still propagates.
                 Log.LogInformation("TileUpdateTask End working");
                 StoreHelper.DoLogFlush();
+                deferral?.Complete();
             }
         }
 
