@@ -30,11 +30,15 @@ namespace WinStoreTasks
             var details = taskInstance.TriggerDetails as AppServiceTriggerDetails;
 
             // Only connections opened under this service name get a request handler; any other
-            // trigger still holds the service deferral.
+            // trigger releases the service deferral at once.
             if (details != null && details.Name == "microsoft-storeconfig")
             {
                 this._appServiceConnection = details.AppServiceConnection;
                 this._appServiceConnection.RequestReceived += OnRequestReceived;                
+            }
+            else
+            {
+                this._serviceDeferral.Complete();
             }
         }
 
@@ -114,6 +118,7 @@ namespace WinStoreTasks
         private void OnCanceled(IBackgroundTaskInstance sender, BackgroundTaskCancellationReason reason)
         {
             Log.LogWarning("Asked to cancel. Suspended Count={0} Reason={1}", sender.SuspendedCount, reason);
+            this._serviceDeferral.Complete();
         }
     }
 }
