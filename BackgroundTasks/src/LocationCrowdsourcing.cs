@@ -11,7 +11,7 @@ namespace LocationCrowdsourcing
     public static class GeofenceManager
     {
         // MapsBackgroundTask looks for this id in the geofence reports.
-        private const string LocationCrowdsourceGeofenceId = "LocationCrowdsourceGeofence";
+        internal const string LocationCrowdsourceGeofenceId = "LocationCrowdsourceGeofence";
         private const double LocationCrowdsourceGeofenceRadius = 500;
 
         /// <summary>

@@ -35,26 +35,23 @@ namespace BackgroundTasks
 
             DevicePowerHelper.CheckForPowerUsageMetricsReset();
 
-            // The setting keys must match IsLocationCrowdsourcingActivatedSettingName and
-            // IsAppLiveTileEnabledSettingName in MapsBackgroundTaskRegistration. A missing key or
-            // a non-bool value reads as null and is treated as off.
-            bool? isLocationCrowdsourcingActivated = ApplicationData.Current.LocalSettings.Values["IsLocationCrowdsourcingActivated"] as bool?;
-            bool? appLiveTileEnabled = ApplicationData.Current.LocalSettings.Values["IsAppLiveTileEnabledActivated"] as bool?;             
+            // A missing key or a non-bool value reads as null and is treated as off.
+            bool? isLocationCrowdsourcingActivated = ApplicationData.Current.LocalSettings.Values[MapsBackgroundTaskRegistration.IsLocationCrowdsourcingActivatedSettingName] as bool?;
+            bool? appLiveTileEnabled = ApplicationData.Current.LocalSettings.Values[MapsBackgroundTaskRegistration.IsAppLiveTileEnabledSettingName] as bool?;
 
-            // The cases must match the task names registered in MapsBackgroundTaskRegistration.
             // Any other name does no work and only logs start and stop.
             switch (taskName)
             {
-                case "GeofenceTimer":
+                case MapsBackgroundTaskRegistration.GeofenceTimerTaskName:
                     await GeofenceManager.CreateLocationCrowdsourceGeofence();
                     break;
 
-                case "Geofence" :
+                case MapsBackgroundTaskRegistration.GeofenceTaskName:
 
                     // Only the report for the crowdsourcing geofence is acted on. Reports for
                     // other geofences are ignored, and so is a trigger that has no such report.
                     GeofenceStateChangeReport triggeredLocationCrowdsourceGeofenceReport = 
-                        GeofenceMonitor.Current.ReadReports().FirstOrDefault(report => report.Geofence.Id == "LocationCrowdsourceGeofence");
+                        GeofenceMonitor.Current.ReadReports().FirstOrDefault(report => report.Geofence.Id == GeofenceManager.LocationCrowdsourceGeofenceId);
 
                     if (triggeredLocationCrowdsourceGeofenceReport != null)
                     {
@@ -85,7 +82,7 @@ namespace BackgroundTasks
 
                     break;
 
-                case "LocationHistory":
+                case MapsBackgroundTaskRegistration.LocationHistoryTaskName:
                     await LocationHistoryTracing.Trace();
                     break;
             }
