@@ -46,12 +46,12 @@ namespace BackgroundTasks
 
             string currentApplicationVersion = Helper.AppVersionString;
 
-            string previousApplicationVersionRegisteredTaks = ApplicationData.Current.LocalSettings.Values[BackgroundTaskRegisteredAppVersionSettingName] as string;
-            if (!string.IsNullOrWhiteSpace(previousApplicationVersionRegisteredTaks))
+            string previousApplicationVersionRegisteredTasks = ApplicationData.Current.LocalSettings.Values[BackgroundTaskRegisteredAppVersionSettingName] as string;
+            if (!string.IsNullOrWhiteSpace(previousApplicationVersionRegisteredTasks))
             {
                 // Any difference in the version string, including a downgrade, counts as a new
                 // version.
-                if (currentApplicationVersion != previousApplicationVersionRegisteredTaks)
+                if (currentApplicationVersion != previousApplicationVersionRegisteredTasks)
                 {
                     // Store current app version.
                     ApplicationData.Current.LocalSettings.Values[BackgroundTaskRegisteredAppVersionSettingName] = currentApplicationVersion;
@@ -98,10 +98,10 @@ namespace BackgroundTasks
                 // to registration.
                 if (backgroundAccessStatus == BackgroundAccessStatus.Denied || backgroundAccessStatus == BackgroundAccessStatus.Unspecified)
                 {
-                    var requestBackgroundAccessAccessStatus = await BackgroundExecutionManager.RequestAccessAsync();
-                    if (requestBackgroundAccessAccessStatus == BackgroundAccessStatus.Denied || requestBackgroundAccessAccessStatus == BackgroundAccessStatus.Unspecified)
+                    var requestBackgroundAccessStatus = await BackgroundExecutionManager.RequestAccessAsync();
+                    if (requestBackgroundAccessStatus == BackgroundAccessStatus.Denied || requestBackgroundAccessStatus == BackgroundAccessStatus.Unspecified)
                     {
-                        MapsEventSource.Log.TraceBackgroundTaskRegistrationBlocked(string.Format("Background access status: {0}", requestBackgroundAccessAccessStatus));
+                        MapsEventSource.Log.TraceBackgroundTaskRegistrationBlocked(string.Format("Background access status: {0}", requestBackgroundAccessStatus));
                         return;
                     }
                 }
@@ -207,12 +207,12 @@ namespace BackgroundTasks
                     if (!isLocationCrowdsourcingActivated)
                     {
                         // make sure we do not have any passive location tasks; keep the geofence tasks while the live tile needs them
-                        var lohoTasks = BackgroundTaskRegistration.AllTasks
+                        var tasksToUnregister = BackgroundTaskRegistration.AllTasks
                             .Where(task => !isAppLiveTileEnabled
                                 ? task.Value.Name == LocationHistoryTaskName || task.Value.Name == GeofenceTaskName || task.Value.Name == GeofenceTimerTaskName
                                 : task.Value.Name == LocationHistoryTaskName);
 
-                        foreach (var task in lohoTasks)
+                        foreach (var task in tasksToUnregister)
                         {
                             // do not cancel existing task when unregistering
                             task.Value.Unregister(true);
