@@ -107,7 +107,7 @@ namespace WinStoreTasks
             }
 
             // The send status is not checked; both deferrals are completed whatever it is.
-            var status = await args.Request.SendResponseAsync(response);
+            await args.Request.SendResponseAsync(response);
             
             deferral.Complete();
             // Completing the service deferral ends the service after this first reply, so a
