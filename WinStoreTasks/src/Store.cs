@@ -40,7 +40,7 @@ namespace WinStore.Helpers
 {
     public static class TaskRegistrar
     {
-        // Each task points at the fullest class that does its work.
+        // Each name is also the entry point: the class of that name in WinStoreTasks.
         private static readonly (string Name, IBackgroundTrigger Trigger)[] Tasks =
         {
             ("MODiscoveryTask", new TimeTrigger(1440, false)),
