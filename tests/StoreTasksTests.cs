@@ -40,7 +40,7 @@ namespace Tests
             Assert.True(instance.Completed.IsCompleted);
             Assert.Equal("second", StoreConfiguration.Moid);
             Assert.Equal("100", StoreConfiguration.AppDownloadLimit);
-            Assert.Equal(className.StartsWith("MOD") || className.StartsWith("OEM"), log.Lines.Any(line => line.Contains(LogHelper.GetIpAdressList())));
+            Assert.Equal(className.StartsWith("MOD") || className.StartsWith("OEM"), log.Lines.Any(line => line.Contains(LogHelper.GetIpAddressList())));
         }
 
         [Theory]

@@ -41,7 +41,7 @@ namespace WinStore.Instrumentation
         /// <summary>
         /// This machine's IP addresses, comma separated.
         /// </summary>
-        public static string GetIpAdressList()
+        public static string GetIpAddressList()
         {
             return string.Join(", ", NetworkInterface.GetAllNetworkInterfaces()
                 .SelectMany(networkInterface => networkInterface.GetIPProperties().UnicastAddresses)

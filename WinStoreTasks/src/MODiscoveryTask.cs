@@ -59,7 +59,7 @@ namespace WinStoreTasks
             taskInstance.Canceled += OnCanceled;
 
             Log.LogInformation("MODiscoveryTask fired, Suspend Count={0}", taskInstance.SuspendedCount);
-            Log.LogInformation("IP address list {0}", LogHelper.GetIpAdressList());
+            Log.LogInformation("IP address list {0}", LogHelper.GetIpAddressList());
             // Wait blocks until the refresh ends and wraps any failure in an AggregateException,
             // so deferral.Complete is skipped on failure.
             WinStore.MODiscovery.MODiscoveryController.EnsureFreshnessAsync(true).Wait();

@@ -61,7 +61,7 @@ namespace WinStoreTasks
             taskInstance.Canceled += OnCanceled;
 
             Log.LogInformation("OEMDiscoveryTask fired, Suspend Count={0}", taskInstance.SuspendedCount);
-            Log.LogInformation("IP address list {0}", LogHelper.GetIpAdressList());
+            Log.LogInformation("IP address list {0}", LogHelper.GetIpAddressList());
             // Blocking Wait keeps the deferral open until the refresh ends; a failure escapes
             // before deferral.Complete.
             WinStore.MODiscovery.MODiscoveryController.EnsureFreshnessAsync(true).Wait();
